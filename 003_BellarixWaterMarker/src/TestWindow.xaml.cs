@@ -1,0 +1,99 @@
+namespace Bellarix.WaterMarker
+{
+    using System.Windows;
+    using System.Windows.Media;
+    using System.Windows.Controls;
+    using System.Windows.Media.Animation;
+    using System.IO;
+    using System.Drawing;
+    using Microsoft.Win32;
+    using Bellarix.Imaging.Watermarker;
+
+    public partial class TestWindow : System.Windows.Window
+    {
+        private Bitmap imageBitmap;
+        private Bitmap wmBitmap;
+
+        public TestWindow()
+        {
+            this.InitializeComponent();
+        }
+
+        private void browseImageButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "All files|*.*";
+            if (openFileDialog.ShowDialog() == true)
+            {
+                Stream fileStream = openFileDialog.OpenFile();
+                var bytes = new byte[fileStream.Length];
+                var buffer = new byte[32768];
+                int readed = 0;
+                // Writes fill the bytes array in place; this stream cannot grow, so it throws if
+                // the file yields more bytes than its length reported.
+                var bytesStream = new MemoryStream(bytes);
+                while ((readed = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    bytesStream.Write(buffer, 0, readed);
+                }
+                bytesStream.Flush();
+                bytesStream.Dispose();
+                fileStream.Dispose();
+                // GDI+ keeps reading from this stream for as long as the bitmap lives, so it is
+                // left open rather than disposed.
+                var distantFileStream = new MemoryStream(bytes);
+                imageBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                ImageSourceConverter isc = new ImageSourceConverter();
+                // WPF decodes its own copy from the same bytes, separately from the System.Drawing
+                // bitmap.
+                SourceImage.Source = (isc.ConvertFrom(bytes) as ImageSource);
+            }
+        }
+
+        private void BrowseWatermarkButton_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog openFileDialog = new OpenFileDialog();
+            openFileDialog.Filter = "All files|*.*";
+            if (openFileDialog.ShowDialog() == true)
+            {
+                Stream fileStream = openFileDialog.OpenFile();
+                var bytes = new byte[fileStream.Length];
+                var buffer = new byte[32768];
+                int readed = 0;
+                var bytesStream = new MemoryStream(bytes);
+                while ((readed = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    bytesStream.Write(buffer, 0, readed);
+                }
+                bytesStream.Flush();
+                bytesStream.Dispose();
+                fileStream.Dispose();
+                var distantFileStream = new MemoryStream(bytes);
+                wmBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                ImageSourceConverter isc = new ImageSourceConverter();
+                WmImage.Source = (isc.ConvertFrom(bytes) as ImageSource);
+            }
+        }
+
+        private void GenerateButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Both bitmaps stay null until their browse buttons have loaded a file.
+            var wmCreator = new WatermarkCreator(imageBitmap);
+            wmCreator.Watermark = wmBitmap;
+            wmCreator.WatermarkMargin = new System.Drawing.Size(20, 20);
+            // The slider runs from 0 to 1 and starts at 0.5.
+            wmCreator.WatermarkOpacity = OpacitySlider.Value;
+            // Watermark pixels of exactly this colour are treated as transparent.
+            wmCreator.WatermarkMaskColor = System.Drawing.Color.FromArgb(255, 253, 0, 253);
+
+            var resulted = wmCreator.GetResultedBitmap(System.Drawing.Size.Empty, 0);
+            MemoryStream ms = new MemoryStream();
+            resulted.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            ms.Flush();
+            // Rewinds the stream after Save, which leaves it at the end.
+            ms.Position = 0;
+            ImageSourceConverter isc = new ImageSourceConverter();
+            ResultImage.Source = isc.ConvertFrom(ms) as ImageSource;
+        }
+    }
+}
