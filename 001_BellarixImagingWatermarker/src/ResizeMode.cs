@@ -7,6 +7,7 @@ namespace Bellarix.Imaging.Watermarker
     {
         Fill,
         Uniform,
-        UniformToFill
+        UniformToFill,
+        Zoom
     }
 }

@@ -133,9 +133,7 @@ namespace Bellarix.Imaging.Watermarker
                 else if (watermarkMaskTolerance != value)
                 {
                     watermarkMaskTolerance = value;
-                    // The event name raised here differs from the property name, so listeners
-                    // keyed on "WatermarkMaskTolerance" will not see this change.
-                    RaisePropertyChanged("MaskTolerance");
+                    RaisePropertyChanged("WatermarkMaskTolerance");
                 }
             }
         }
