@@ -83,6 +83,15 @@ namespace Bellarix.WaterMarker.Localization {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The license key was not accepted..
+        /// </summary>
+        internal static string KeyNotAccepted {
+            get {
+                return ResourceManager.GetString("KeyNotAccepted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Licensed to.
         /// </summary>
         internal static string LicensedTo {
