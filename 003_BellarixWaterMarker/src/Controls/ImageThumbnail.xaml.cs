@@ -95,6 +95,10 @@ namespace Bellarix.WaterMarker.Controls
 
         private void ImageThumbnail_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            if (e.OldValue is FileItem)
+            {
+                ((FileItem)e.OldValue).PropertyChanged -= EditedFileItem_PropertyChanged;
+            }
             if (DisplayedFileItem != null)
             {
                 this.Thumbnail.Source = DisplayedFileItem.Thumbnail;
@@ -174,6 +178,12 @@ namespace Bellarix.WaterMarker.Controls
 
         private void UpdateImageLayout()
         {
+            // A control whose item is gone (a closed editor, a discarded list entry) has nothing
+            // to lay out when its watermark changes.
+            if (DisplayedFileItem == null)
+            {
+                return;
+            }
             // An empty size skips image sizing, but the watermark overlay below is still laid out.
             System.Drawing.Size imageSize = DisplayedFileItem.GetRenderedImageSize();
             if (imageSize != System.Drawing.Size.Empty)
