@@ -55,6 +55,7 @@ namespace Bellarix.WaterMarker.Controls
 			BrowseWatermarkButton.Content = GlobalSettingsResources.BrowseWatermarkButton;
 			RemoveWatermarkButton.ToolTip = GlobalSettingsResources.RemoveWatermarkButtonToolTip;
 			PlacementLabel.Text = GlobalSettingsResources.Placement;
+			PlacementComboBox.ItemsSource = EditorPanel.GetAlignmentNames();
 			ResizeWatermarkCheckBox.Content = GlobalSettingsResources.ResizeWatermark;
 			WatermarkKeepAspectRatioCheckbox.Content = GlobalSettingsResources.WatermarkKeepAspectRatio;
 			DistanceLabel.Text = GlobalSettingsResources.Distance;
@@ -100,6 +101,23 @@ namespace Bellarix.WaterMarker.Controls
 			// Setting the same watermark again raises no property-changed callback, so the preview
 			// is refreshed here as well.
 			UpdateWatermarkPreview();
+			UpdateCheckBoxes();
+		}
+
+		/// <summary>
+		/// Checks each box exactly when its value is set, and shows the mask colour. Its handlers
+		/// then find nothing to change.
+		/// </summary>
+		private void UpdateCheckBoxes()
+		{
+			ResizeImagesCheckBox.IsChecked = CurrentProject != null && CurrentProject.ResizeSize != null;
+			ResizeWatermarkCheckBox.IsChecked = Watermark != null && Watermark.Size != null;
+			UseMaskColorCheckBox.IsChecked = Watermark != null && Watermark.MaskColor != null;
+			if(UseMaskColorCheckBox.IsChecked == true)
+			{
+				System.Drawing.Color mask = Watermark.MaskColor.Value;
+				ColorPickerDropDown.SelectedColor = System.Windows.Media.Color.FromArgb(mask.A, mask.R, mask.G, mask.B);
+			}
 		}
 
 		/// <summary>
@@ -155,6 +173,7 @@ namespace Bellarix.WaterMarker.Controls
 			}
 
 			UpdateWatermarkPreview();
+			UpdateCheckBoxes();
 		}
 
 		private void watermark_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -164,6 +183,7 @@ namespace Bellarix.WaterMarker.Controls
 			{
 				UpdateWatermarkPreview();
 			}
+			UpdateCheckBoxes();
 		}
 
 		private void watermark_Loaded(object sender, EventArgs e)
@@ -219,6 +239,7 @@ namespace Bellarix.WaterMarker.Controls
 
 				Watermark = CurrentProject.Watermark; //Taken care of in SetValue
 			}
+			UpdateCheckBoxes();
 		}
 
 		public Project CurrentProject
