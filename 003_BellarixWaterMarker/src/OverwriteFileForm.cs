@@ -35,7 +35,11 @@ namespace Bellarix.WaterMarker
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
-            FlowLayoutPanel buttons = new FlowLayoutPanel() { AutoSize = true, Dock = DockStyle.Bottom, Padding = new Padding(8) };
+            Label titleLabel = new Label() { AutoSize = true, Margin = new Padding(4, 4, 4, 8), Text = MiscResources.OverwriteDialog_Title };
+            titleLabel.Font = new Font(titleLabel.Font, FontStyle.Bold);
+            descriptionLabel = new Label() { AutoSize = true, Margin = new Padding(4, 0, 4, 12), MaximumSize = new Size(480, 0) };
+
+            FlowLayoutPanel buttons = new FlowLayoutPanel() { AutoSize = true, WrapContents = false };
             buttons.Controls.Add(CreateButton(MiscResources.Button_Yes, OverwriteResult.Yes));
             buttons.Controls.Add(CreateButton(MiscResources.Button_YesToAll, OverwriteResult.YesToAll));
             buttons.Controls.Add(CreateButton(MiscResources.Button_No, OverwriteResult.No));
@@ -44,13 +48,11 @@ namespace Bellarix.WaterMarker
             buttons.Controls.Add(cancelButton);
             CancelButton = cancelButton;
 
-            descriptionLabel = new Label() { AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(12, 4, 12, 8), MaximumSize = new Size(480, 0) };
-            Label titleLabel = new Label() { AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(12, 12, 12, 4), Text = MiscResources.OverwriteDialog_Title };
-            titleLabel.Font = new Font(titleLabel.Font, FontStyle.Bold);
-
-            Controls.Add(buttons);
-            Controls.Add(descriptionLabel);
-            Controls.Add(titleLabel);
+            TableLayoutPanel layout = new TableLayoutPanel() { AutoSize = true, ColumnCount = 1, Padding = new Padding(8) };
+            layout.Controls.Add(titleLabel);
+            layout.Controls.Add(descriptionLabel);
+            layout.Controls.Add(buttons);
+            Controls.Add(layout);
         }
 
         /// <summary>
