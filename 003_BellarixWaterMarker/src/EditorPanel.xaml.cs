@@ -148,6 +148,7 @@ namespace Bellarix.WaterMarker
             AlignmentComboBox.ItemsSource = GetAlignmentNames();
             updatingControls = false;
             UpdateControls();
+            UpdateInfo();
         }
 
         private void EditorPanel_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -161,6 +162,7 @@ namespace Bellarix.WaterMarker
                 BeginImageLoad();
             }
             UpdateControls();
+            UpdateInfo();
         }
 
         private void DetachItem()
@@ -212,6 +214,7 @@ namespace Bellarix.WaterMarker
                 {
                     // The preview takes the item's new list thumbnail; the editor keeps the full image.
                     Preview.Thumbnail.Source = fullImage;
+                    UpdateInfo();
                 }
                 UpdateControls();
             }));
@@ -283,11 +286,12 @@ namespace Bellarix.WaterMarker
                 IsLoaded = true;
             }
             UpdateControls();
+            UpdateInfo();
             RaiseEvent(new RoutedEventArgs(ImageLoadingFinishedEvent));
         }
 
         /// <summary>
-        /// Shows the image's opacity, placement and details.
+        /// Shows the image's opacity and placement, and sizes the preview.
         /// </summary>
         private void UpdateControls()
         {
@@ -299,6 +303,21 @@ namespace Bellarix.WaterMarker
             }
             updatingControls = false;
 
+            // At 100% the preview takes the rendered size and scrolls; otherwise it fits the editor.
+            bool actualSize = ResetTo100Button.IsChecked == true && editedFileItem != null;
+            System.Drawing.Size renderedSize = actualSize ? editedFileItem.GetRenderedImageSize() : System.Drawing.Size.Empty;
+            Preview.Width = actualSize ? renderedSize.Width : double.NaN;
+            Preview.Height = actualSize ? renderedSize.Height : double.NaN;
+            PreviewScrollViewer.HorizontalScrollBarVisibility = actualSize ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            PreviewScrollViewer.VerticalScrollBarVisibility = actualSize ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+        }
+
+        /// <summary>
+        /// Shows the image's folder, file size and pixel size; read when the image is (re)loaded,
+        /// not on every setting change.
+        /// </summary>
+        private void UpdateInfo()
+        {
             FileInfo file = editedFileItem != null ? editedFileItem.FileInfo : null;
             InfoLocationTextBlock.Text = file != null ? file.DirectoryName : EditorPanelResources.InfoUnknown;
             InfoFileSizeTextBlock.Text = EditorPanelResources.InfoUnknown;
@@ -313,14 +332,6 @@ namespace Bellarix.WaterMarker
             InfoImageSizeTextBlock.Text = fullImage != null
                 ? string.Format(EditorPanelResources.imageSizeFormat, fullImage.PixelWidth, fullImage.PixelHeight)
                 : EditorPanelResources.InfoUnknown;
-
-            // At 100% the preview takes the rendered size and scrolls; otherwise it fits the editor.
-            bool actualSize = ResetTo100Button.IsChecked == true && editedFileItem != null;
-            System.Drawing.Size renderedSize = actualSize ? editedFileItem.GetRenderedImageSize() : System.Drawing.Size.Empty;
-            Preview.Width = actualSize ? renderedSize.Width : double.NaN;
-            Preview.Height = actualSize ? renderedSize.Height : double.NaN;
-            PreviewScrollViewer.HorizontalScrollBarVisibility = actualSize ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
-            PreviewScrollViewer.VerticalScrollBarVisibility = actualSize ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
         }
 
         /// <summary>

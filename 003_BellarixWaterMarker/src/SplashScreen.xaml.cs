@@ -108,8 +108,9 @@ namespace Bellarix.WaterMarker
             DemoPanel.Visibility = demo ? Visibility.Visible : Visibility.Collapsed;
             ActivationGrid.Visibility = demo && aboutMode ? Visibility.Visible : Visibility.Collapsed;
 
-            RegisteredToTextBlock.Text = App.RegisteredTo;
-            ProductNumberTextBlock.Text = App.ProductNumber;
+            // Each licence read asks the licence manager again, so the demo skips them.
+            RegisteredToTextBlock.Text = demo ? null : App.RegisteredTo;
+            ProductNumberTextBlock.Text = demo ? null : App.ProductNumber;
             CheckForNewerVersionCheckBox.IsChecked = App.IsCheckForUpdatesEnabled;
         }
 
