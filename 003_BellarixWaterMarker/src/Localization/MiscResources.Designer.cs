@@ -176,7 +176,7 @@ namespace Bellarix.WaterMarker.Localization {
             }
         }
         /// <summary>
-        ///   Looks up a localized string similar to W00t, you&apos;re running the newest version of Bellarix WaterMarker! :).
+        ///   Looks up a localized string similar to A newer version of Bellarix WaterMarker is available. Do you want to open its download page?
         /// </summary>
         internal static string NewVersionAvailableMessage {
             get {

@@ -2,6 +2,7 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.ServiceModel;
+using System.Runtime.Serialization;
 
 namespace Bellarix.WaterMarker.UpdateServiceReference
 {
@@ -51,22 +52,22 @@ namespace Bellarix.WaterMarker.UpdateServiceReference
         }
     }
     
-    [MessageContract(IsWrapped=false)]
+    [DataContract(Namespace="http://tempuri.org/")]
     public partial class GetLatestSoftwareVersionRequestBody
     {
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=0)]
+        [DataMember(Order=0)]
         public System.Guid applicationID;
         
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=1)]
+        [DataMember(Order=1)]
         public string osVersion;
         
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=2)]
+        [DataMember(Order=2)]
         public string appVersion;
         
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=3)]
+        [DataMember(Order=3)]
         public string cultureName;
         
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=4)]
+        [DataMember(Order=4)]
         public string customData;
         
         public GetLatestSoftwareVersionRequestBody()
@@ -84,10 +85,10 @@ namespace Bellarix.WaterMarker.UpdateServiceReference
         }
     }
     
-    [MessageContract(IsWrapped=false)]
+    [DataContract(Namespace="http://tempuri.org/")]
     public partial class GetLatestSoftwareVersionResponseBody
     {
-        [MessageBodyMember(Namespace="http://tempuri.org/", Order=0)]
+        [DataMember(Order=0)]
         public Bellarix.WaterMarker.UpdateServiceReference.LatestSoftwareVersionInfo GetLatestSoftwareVersionResult;
         
         public GetLatestSoftwareVersionResponseBody()
