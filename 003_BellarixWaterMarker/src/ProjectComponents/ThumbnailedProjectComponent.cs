@@ -484,7 +484,7 @@ namespace Bellarix.WaterMarker.ProjectComponents
             if (reader.ReadToDescendant("FileName"))
             {                
                 // Kept unresolved, because the parent project may not be assigned yet.
-                this.relativeFileName = reader.ReadInnerXml();
+                this.relativeFileName = reader.ReadElementContentAsString();
             }
             base.ReadXml(reader);
         }
