@@ -106,9 +106,10 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     // Background priority lets pending input and rendering run first, so the
                     // thumbnail shell appears before the file read is queued.
+                    FileItem shownItem = DisplayedFileItem;
                     this.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
                         {
-                            DisplayedFileItem.BeginLoad();
+                            shownItem.BeginLoad();
                         }));
                 } if (DisplayedFileItem.ParentProject != null)
                 {
