@@ -28,9 +28,11 @@ namespace Bellarix.Tests
             try
             {
                 // Answers as the .asmx service does: every element in http://tempuri.org/.
+                string soapAction = null;
                 Task<XDocument> responder = Task.Run(() =>
                 {
                     HttpListenerContext context = listener.GetContext();
+                    soapAction = context.Request.Headers["SOAPAction"];
                     XDocument request = XDocument.Load(context.Request.InputStream);
                     byte[] reply = Encoding.UTF8.GetBytes(
                         "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
@@ -44,7 +46,7 @@ namespace Bellarix.Tests
                     return request;
                 });
 
-                // Built as App.CheckLatestVersion builds it.
+                // Built as App.CheckLatestVersion builds it, over plain HTTP to this listener.
                 var client = new SoftwareUpdateServiceSoapClient(
                     new BasicHttpBinding(BasicHttpSecurityMode.None),
                     new EndpointAddress("http://127.0.0.1:" + port + "/SoftwareUpdateService.asmx"));
@@ -54,6 +56,7 @@ namespace Bellarix.Tests
                 XElement call = (await responder).Descendants(Tempuri + "GetLatestSoftwareVersion").Single();
                 Assert.Equal(new[] { "applicationID", "osVersion", "appVersion", "cultureName" }.Select(name => Tempuri + name),
                     call.Elements().Take(4).Select(e => e.Name));
+                Assert.Equal("\"http://tempuri.org/GetLatestSoftwareVersion\"", soapAction);
                 Assert.Equal(applicationID.ToString(), (string)call.Element(Tempuri + "applicationID"));
                 Assert.Equal("hu-HU", (string)call.Element(Tempuri + "cultureName"));
                 Assert.Equal("2.0.0.0", info.LatestVersion);

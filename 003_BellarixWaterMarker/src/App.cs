@@ -299,9 +299,11 @@ namespace Bellarix.WaterMarker {
             AsyncOperation asyncOp = AsyncOperationManager.CreateOperation(null);
             Thread t = new Thread(new ThreadStart(delegate {
                 try {
-                    string url = @"http://updates.example/SoftwareUpdateService.asmx";
+                    // Over HTTPS, so the reply that names the download page comes from the update
+                    // server itself.
+                    string url = @"https://updates.example/SoftwareUpdateService.asmx";
                     UpdateServiceReference.SoftwareUpdateServiceSoapClient client = new UpdateServiceReference.SoftwareUpdateServiceSoapClient(
-                                new BasicHttpBinding(BasicHttpSecurityMode.None),
+                                new BasicHttpBinding(BasicHttpSecurityMode.Transport),
                                 new EndpointAddress(url));
                     UpdateServiceReference.LatestSoftwareVersionInfo info = client.GetLatestSoftwareVersion(
                             new Guid(App.registeredGUID),
@@ -334,7 +336,7 @@ namespace Bellarix.WaterMarker {
                                 catch {
                                 }
                             },
-                            IsWebUrl(info.UpdateUrl) ? info.UpdateUrl.Trim() : @"http://updates.example/Watermarker/");
+                            IsWebUrl(info.UpdateUrl) ? info.UpdateUrl.Trim() : @"https://updates.example/Watermarker/");
                         }
                     }
                 }
@@ -366,8 +368,9 @@ namespace Bellarix.WaterMarker {
                 // is missing or of another kind, the default of true stays in effect.
                 if ((key != null) && (key.GetValue("Update check", null) != null) && (key.GetValueKind("Update check") == RegistryValueKind.DWord)) {
                     ret = ((int)key.GetValue("Update check", 1) != 0);
-                    key.Close();
                 }
+                if (key != null)
+                    key.Close();
                 // Demo mode always checks for updates, whatever the stored setting says.
                 return ret || IsDemo;
             }

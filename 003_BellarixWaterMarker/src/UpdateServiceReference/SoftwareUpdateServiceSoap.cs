@@ -10,7 +10,7 @@ namespace Bellarix.WaterMarker.UpdateServiceReference
     
     public interface SoftwareUpdateServiceSoap
     {
-        [OperationContract(Action="http://tempuri.org/SoftwareUpdateService/GetLatestSoftwareVersion", ReplyAction="*")]
+        [OperationContract(Action="http://tempuri.org/GetLatestSoftwareVersion", ReplyAction="*")]
         GetLatestSoftwareVersionResponse GetLatestSoftwareVersion(GetLatestSoftwareVersionRequest request);
     }
     
