@@ -29,9 +29,9 @@ namespace Bellarix.WaterMarker.Controls
             float max = Math.Max(r, Math.Max(g, b));
 
             // Black has no defined hue or saturation, and the divisions below would divide by
-            // zero, so return early.
+            // zero, so return early with only the alpha.
             if (max <= 0)
-                return new HSBA();
+                return new HSBA() { Alpha = color.A };
 
             float min = Math.Min(r, Math.Min(g, b));
             float dif = max - min;

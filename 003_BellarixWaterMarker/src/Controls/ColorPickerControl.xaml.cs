@@ -565,6 +565,8 @@ namespace Bellarix.WaterMarker.Controls
             System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
             graphics.CopyFromScreen(new System.Drawing.Point((int)Math.Round(p.X), (int)Math.Round(p.Y)), new System.Drawing.Point(0, 0), new System.Drawing.Size(1, 1), System.Drawing.CopyPixelOperation.SourceCopy);
             System.Drawing.Color color = bitmap.GetPixel(0, 0);
+            graphics.Dispose();
+            bitmap.Dispose();
 
             SelectedColor = Color.FromArgb(
                 color.A,

@@ -121,9 +121,9 @@ namespace Bellarix.WaterMarker.Controls
                 }
                 this.UpdateImageLayout();
                 DisplayedFileItem.PropertyChanged += new PropertyChangedEventHandler(EditedFileItem_PropertyChanged);
-                // Set after the first layout. The Loaded handler or the item's IsLoading
-                // notification sets it back.
-                this.IsLoading = true;
+                // Set after the first layout. For an item still to load, the Loaded handler or the
+                // item's IsLoading notification sets it back.
+                this.IsLoading = !DisplayedFileItem.IsLoaded;
             }
         }
 

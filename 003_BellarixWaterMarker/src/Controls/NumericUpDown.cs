@@ -29,7 +29,7 @@ namespace Bellarix.WaterMarker.Controls
                   "Value",
                   typeof(double?),
                   typeof(NumericUpDown),
-                  new System.Windows.UIPropertyMetadata((System.Windows.PropertyChangedCallback)null));
+                  new System.Windows.UIPropertyMetadata(null, new System.Windows.PropertyChangedCallback(NumericUpDown.OnValueChanged)));
         /// <summary>
         /// The event bubbles, so ancestor elements can handle ValueChanged from any spin box inside
         /// them.
@@ -316,7 +316,7 @@ namespace Bellarix.WaterMarker.Controls
             "AllowNullValue",
             typeof(bool),
             typeof(NumericUpDown),
-            new System.Windows.UIPropertyMetadata(true));
+            new System.Windows.UIPropertyMetadata(true, new System.Windows.PropertyChangedCallback(NumericUpDown.OnAllowNullValueChanged)));
         public bool AllowNullValue
         {
             get

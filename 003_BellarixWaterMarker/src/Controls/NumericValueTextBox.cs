@@ -98,6 +98,12 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     ctrl.Value = Math.Min(ctrl.GetMaxValue(), Math.Max(ctrl.GetMinValue(), ctrl.Value.Value));
                 }
+                // A value that stays inside the new bounds raises no change, so the bar's
+                // proportion is worked out again here.
+                if (ctrl.MinValue != null && ctrl.MaxValue != null && ctrl.Value != null)
+                {
+                    ctrl.PercentValue = (ctrl.Value.Value - ctrl.MinValue.Value) / (ctrl.MaxValue.Value - ctrl.MinValue.Value);
+                }
             }
         }
 
@@ -123,6 +129,12 @@ namespace Bellarix.WaterMarker.Controls
                 if (ctrl.Value.HasValue && !double.IsNaN(ctrl.Value.Value))
                 {
                     ctrl.Value = Math.Min(ctrl.GetMaxValue(), Math.Max(ctrl.GetMinValue(), ctrl.Value.Value));
+                }
+                // A value that stays inside the new bounds raises no change, so the bar's
+                // proportion is worked out again here.
+                if (ctrl.MinValue != null && ctrl.MaxValue != null && ctrl.Value != null)
+                {
+                    ctrl.PercentValue = (ctrl.Value.Value - ctrl.MinValue.Value) / (ctrl.MaxValue.Value - ctrl.MinValue.Value);
                 }
             }
         }
@@ -332,7 +344,8 @@ namespace Bellarix.WaterMarker.Controls
         protected override void OnPreviewKeyDown(KeyEventArgs e)
         {
             // Return commits the typed text. Text that does not parse is reverted to the current
-            // value, and empty text leaves Value as it is. Parsing follows the current culture.
+            // value, and empty text empties Value when AcceptEmptyValue allows it and is
+            // reverted otherwise. Parsing follows the current culture.
             if (e.Key == Key.Return)
             {
                 if (!string.IsNullOrEmpty(this.Text))
@@ -342,8 +355,12 @@ namespace Bellarix.WaterMarker.Controls
                     {
                         this.Value = parsedValue;
                     }
-                    this.Text = (this.Value != null && !double.IsNaN(this.Value.Value)) ? this.Value.Value.ToString() : string.Empty;
                 }
+                else if (this.AcceptEmptyValue)
+                {
+                    this.Value = null;
+                }
+                this.Text = (this.Value != null && !double.IsNaN(this.Value.Value)) ? this.Value.Value.ToString() : string.Empty;
                 // Marking the key handled keeps later KeyDown handlers from acting on Return.
                 e.Handled = true;
             }
@@ -359,8 +376,12 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     this.Value = parsedValue;
                 }
-                this.Text = (this.Value != null && !double.IsNaN(this.Value.Value)) ? this.Value.Value.ToString() : string.Empty;
             }
+            else if (this.AcceptEmptyValue)
+            {
+                this.Value = null;
+            }
+            this.Text = (this.Value != null && !double.IsNaN(this.Value.Value)) ? this.Value.Value.ToString() : string.Empty;
             base.OnLostFocus(e);
         }
 

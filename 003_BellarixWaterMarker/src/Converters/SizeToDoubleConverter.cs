@@ -46,12 +46,12 @@ namespace Bellarix.WaterMarker.Converters
                 // null included, selects Width.
                 if (string.Equals("height", parameter as string, StringComparison.OrdinalIgnoreCase))
                 {
-                    return size.Height;
+                    return (double)size.Height;
                 }
                 //width
                 else
                 {
-                    return size.Width;
+                    return (double)size.Width;
                 }
             }
             else
