@@ -635,15 +635,14 @@ namespace Bellarix.WaterMarker
 					}
 				}
 
-				// Runs once the file has been written. When the target was the original file (no
-				// export folder, or the same path ignoring case), the rotation is already part of
-				// the saved pixels. Keeping RotateCount would rotate the image a second time on
-				// the next export.
+				// Runs once the file has been written. When the target was the original file (a
+				// batch export with no export folder writes there, and the paths are compared
+				// ignoring case), the rotation is already part of the saved pixels. Keeping
+				// RotateCount would rotate the image a second time on the next export.
 				if (data.ExportCompleted && data.FileItem != null)
 				{
 					// Clear rotation and crop when overwriting is used
-					if (string.IsNullOrEmpty(data.FileItem.ParentProject.ExportDirectory) ||
-						(data.FileItem.FileInfo != null && string.Equals(data.TargetPath, data.FileItem.FileInfo.FullName, StringComparison.CurrentCultureIgnoreCase)))
+					if (data.FileItem.FileInfo != null && string.Equals(data.TargetPath, data.FileItem.FileInfo.FullName, StringComparison.CurrentCultureIgnoreCase))
 					{
 						data.FileItem.RotateCount = 0;
 					}

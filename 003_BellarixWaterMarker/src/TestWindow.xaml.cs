@@ -42,7 +42,16 @@ namespace Bellarix.WaterMarker
                 // GDI+ keeps reading from this stream for as long as the bitmap lives, so it is
                 // left open rather than disposed.
                 var distantFileStream = new MemoryStream(bytes);
-                imageBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                try
+                {
+                    imageBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                }
+                catch (System.ArgumentException ex)
+                {
+                    // Not an image that GDI+ reads: the previous one stays.
+                    MessageBox.Show(this, ex.Message);
+                    return;
+                }
                 ImageSourceConverter isc = new ImageSourceConverter();
                 // WPF decodes its own copy from the same bytes, separately from the System.Drawing
                 // bitmap.
@@ -69,7 +78,16 @@ namespace Bellarix.WaterMarker
                 bytesStream.Dispose();
                 fileStream.Dispose();
                 var distantFileStream = new MemoryStream(bytes);
-                wmBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                try
+                {
+                    wmBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                }
+                catch (System.ArgumentException ex)
+                {
+                    // Not an image that GDI+ reads: the previous one stays.
+                    MessageBox.Show(this, ex.Message);
+                    return;
+                }
                 ImageSourceConverter isc = new ImageSourceConverter();
                 WmImage.Source = (isc.ConvertFrom(bytes) as ImageSource);
             }
@@ -77,7 +95,12 @@ namespace Bellarix.WaterMarker
 
         private void GenerateButton_Click(object sender, RoutedEventArgs e)
         {
-            // Both bitmaps stay null until their browse buttons have loaded a file.
+            // Both bitmaps stay null until their browse buttons have loaded a file. Without a
+            // watermark the image is only copied; without an image there is nothing to make.
+            if (imageBitmap == null)
+            {
+                return;
+            }
             var wmCreator = new WatermarkCreator(imageBitmap);
             wmCreator.Watermark = wmBitmap;
             wmCreator.WatermarkMargin = new System.Drawing.Size(20, 20);

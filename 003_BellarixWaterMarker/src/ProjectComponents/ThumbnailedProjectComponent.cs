@@ -271,6 +271,11 @@ namespace Bellarix.WaterMarker.ProjectComponents
                 // surfaces as LoadException.
                 result = new ImageLoadingCompletedEventArgs(ex);
             }
+            // An image that is not a bitmap, such as a metafile, makes no thumbnail and fails too.
+            if (result == null && !worker.CancellationPending)
+            {
+                result = new ImageLoadingCompletedEventArgs(new NotSupportedException());
+            }
             e.Result = result;
             e.Cancel = worker.CancellationPending;
         }

@@ -174,6 +174,9 @@ namespace Bellarix.WaterMarker.ProjectComponents {
                     ms.Position = 0;
                     image = ms;
                     temp.Dispose();
+                    g.Dispose();
+                    attrs.Dispose();
+                    temp2.Dispose();
                 }
                 // The array is sized to the whole stream and wrapped by a fixed-size MemoryStream,
                 // so the copy fills it exactly.
