@@ -247,6 +247,7 @@ namespace Bellarix.Imaging.Watermarker
                     gr.DrawImage(resizedWatermark, new Rectangle(new Point(0, 0), new Size(resizedWatermark.Width, resizedWatermark.Height)), 0, 0, resizedWatermark.Width, resizedWatermark.Height, GraphicsUnit.Pixel, ia);
                     gr.Flush();
                     gr.Dispose();
+                    ia.Dispose();
                     resizedWatermark.Dispose();
                     resizedWatermark = maskedWatermark;
                 }
@@ -346,6 +347,7 @@ namespace Bellarix.Imaging.Watermarker
                     gNewWatermarkBitmap.DrawImage(resizedWatermark, new Rectangle(new Point(0, 0), new Size(resizedWatermark.Width, resizedWatermark.Height)), 0, 0, resizedWatermark.Width, resizedWatermark.Height, GraphicsUnit.Pixel, imageAttributes);
                     gNewWatermarkBitmap.Flush();
                     gNewWatermarkBitmap.Dispose();
+                    imageAttributes.Dispose();
                     resizedWatermark.Dispose();
                     resizedWatermark = newWatermarkBitmap;
                 }
@@ -353,6 +355,7 @@ namespace Bellarix.Imaging.Watermarker
                 // photo's edges is clipped.
                 resizedGr.DrawImage(resizedWatermark, new Rectangle(wLocation, new Size(resizedWatermark.Width, resizedWatermark.Height)), 0, 0, resizedWatermark.Width, resizedWatermark.Height, GraphicsUnit.Pixel);
                 resizedGr.Flush();
+                resizedGr.Dispose();
                 resizedWatermark.Dispose();
             }
             return newBitmap;
