@@ -225,7 +225,7 @@ namespace Bellarix.WaterMarker
 				{
 					if (this.WindowState == WindowState.Normal)
 					{
-						registry.SetValue("MainWindow", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2},{3}", this.Left, this.Top, this.Width, this.Height));
+						registry.SetValue("MainWindow", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0},{1:0},{2:0},{3:0}", this.Left, this.Top, this.Width, this.Height));
 					}
 					registry.SetValue("MainWindowState", (int)this.WindowState, RegistryValueKind.DWord);
 				}
@@ -994,6 +994,9 @@ namespace Bellarix.WaterMarker
 							actionResult = data.DialogResult;
 						}
 					}
+					// Closed here too when no bitmap was made, so a failed or skipped file is not
+					// left locked.
+					sourceStream.Dispose();
 
 					// Writing file
 					if (result != null && !worker.CancellationPending && actionResult == WindowsDialog.Retry)
@@ -1109,17 +1112,21 @@ namespace Bellarix.WaterMarker
 									// since the exists check, instead of silently replacing it.
 									// Create truncates an existing file and is used only once
 									// overwriting is agreed.
-									FileStream tempStream = new FileStream(targetFileName, localOverwriteYesToAll ? FileMode.Create : FileMode.CreateNew);
-									byte[] data = new byte[32768];
-									int count = 0;
-									while ((count = memoryStream.Read(data, 0, data.Length)) > 0)
+									// The using also closes the file when a write throws, so a
+									// retry can create it again.
+									using (FileStream tempStream = new FileStream(targetFileName, localOverwriteYesToAll ? FileMode.Create : FileMode.CreateNew))
 									{
-										tempStream.Write(data, 0, count);
+										byte[] data = new byte[32768];
+										int count = 0;
+										while ((count = memoryStream.Read(data, 0, data.Length)) > 0)
+										{
+											tempStream.Write(data, 0, count);
+										}
+										// Close stream
+										tempStream.Flush();
+										tempStream.Close();
+										tempStream.Dispose();
 									}
-									// Close stream
-									tempStream.Flush();
-									tempStream.Close();
-									tempStream.Dispose();
 
 									result.Dispose();
 
@@ -1738,14 +1745,14 @@ namespace Bellarix.WaterMarker
 										}
 
 										FileItem f = new FileItem(fi.FullName);
+										// Attached before the item is added, as it may load
+										// during DoEvents. Items that fail to load are removed
+										// again in draggedItem_Loaded.
+										f.Loaded += this.draggedItem_Loaded;
 										this.CurrentProject.Items.Add(f);
 
 										// Allow item to load before next load is called
 										App.DoEvents();
-
-										// Attached after the item is added. Items that fail to
-										// load are removed again in draggedItem_Loaded.
-										f.Loaded += this.draggedItem_Loaded;
 									}
 								}
 							}

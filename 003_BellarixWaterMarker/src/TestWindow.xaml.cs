@@ -112,6 +112,7 @@ namespace Bellarix.WaterMarker
             var resulted = wmCreator.GetResultedBitmap(System.Drawing.Size.Empty, 0);
             MemoryStream ms = new MemoryStream();
             resulted.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            resulted.Dispose();
             ms.Flush();
             // Rewinds the stream after Save, which leaves it at the end.
             ms.Position = 0;

@@ -234,7 +234,9 @@ namespace Bellarix.WaterMarker.Controls
                         }
                         else
                         {
-                            // A null stream leaves the overlay's visibility as it was.
+                            // A null stream hides the overlay, so no earlier watermark's bitmap
+                            // stays on show.
+                            this.MarginGrid.Visibility = System.Windows.Visibility.Collapsed;
                             return;
                         }
                     }

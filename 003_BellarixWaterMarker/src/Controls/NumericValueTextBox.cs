@@ -177,7 +177,7 @@ namespace Bellarix.WaterMarker.Controls
                 if (ctrl.Value.HasValue && !double.IsNaN(ctrl.Value.Value))
                 {
                     // Text keeps full precision while DisplayedText is rounded. A null value
-                    // clears Text but leaves DisplayedText as it was.
+                    // clears both.
                     ctrl.Text = ctrl.Value.Value.ToString();
                     if (ctrl.DisplayedDecimals != null)
                     {
@@ -193,6 +193,7 @@ namespace Bellarix.WaterMarker.Controls
                 else
                 {
                     ctrl.Text = string.Empty;
+                    ctrl.DisplayedText = string.Empty;
                 }
 
                 ctrl.OnValueChanged(e.OldValue as double?, e.NewValue as double?);

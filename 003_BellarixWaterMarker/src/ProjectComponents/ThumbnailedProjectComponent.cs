@@ -44,6 +44,7 @@ namespace Bellarix.WaterMarker.ProjectComponents
                 fsWatcher.Changed -= fileSystemWatcher_Changed;
                 fsWatcher.Deleted -= fileSystemWatcher_Deleted;
                 fsWatcher.Renamed -= fsWatcher_Renamed;
+                fsWatcher.Dispose();
                 fsWatcher = null;
             }
             if (fileInfo != null && fileInfo.Exists)
@@ -145,6 +146,11 @@ namespace Bellarix.WaterMarker.ProjectComponents
         /// </summary>
         void loadWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A worker that a newer load has replaced reports nothing; the newer one does.
+            if (sender != loadWorker)
+            {
+                return;
+            }
             if (e.Cancelled)
             {
                 this.Thumbnail = null;
@@ -201,7 +207,8 @@ namespace Bellarix.WaterMarker.ProjectComponents
                 using (Stream imageStream = new FileStream(FileInfo.FullName, FileMode.Open, FileAccess.Read))
                 {
                     MemoryStream thumbnailStream = null;
-                    var bitmap = Image.FromStream(imageStream) as Bitmap;
+                    Image image = Image.FromStream(imageStream);
+                    var bitmap = image as Bitmap;
                     Image thumbnail = null;
                     if (bitmap != null && !worker.CancellationPending)
                     {
@@ -255,10 +262,8 @@ namespace Bellarix.WaterMarker.ProjectComponents
                             result = new ImageLoadingCompletedEventArgs(new Exception("User aborted"));
                         }                       
                     }
-                    if (bitmap != null)
-                    {
-                        bitmap.Dispose();
-                    }
+                    // The decoded image is disposed whether or not it is a bitmap.
+                    image.Dispose();
                     if (thumbnail != null)
                     {
                         thumbnail.Dispose();

@@ -137,7 +137,8 @@ namespace Bellarix.WaterMarker.ProjectComponents {
             // Bytes are built once and then reused. With no cache and a missing or null file, the
             // method returns null.
             if(this.watermarkBytes == null && this.FileInfo != null && this.FileInfo.Exists) {
-                Stream fileStream = FileInfo.OpenRead();
+                // Read into memory at once, so a file that fails below is not left open.
+                Stream fileStream = new MemoryStream(File.ReadAllBytes(FileInfo.FullName));
                 Stream image = fileStream;
                 // Without a mask colour, the file bytes are copied unchanged and keep their
                 // original format.
