@@ -215,12 +215,12 @@ namespace Bellarix.Imaging.Watermarker
             //Start to resize image.
             if (targetSize != Size.Empty)
             {
-                Size resizedSize = new Size(targetSize.Width, targetSize.Height);
+                Size resizedSize = targetSize;
                 Point crop = new Point(0, 0);
 
                 Point resizedCrop = new Point(0, 0);
-                Size resizedDraw = new Size(SourceSize.Width, SourceSize.Height);
-                Size resizedCanvasesize = resizedSize;
+                Size resizedDraw = SourceSize;
+                Size resizedCanvasSize = resizedSize;
 
                 // Passing 0 for one dimension keeps the source aspect ratio. For an 800x600 source
                 // with width 400, the height is floor(600 * 0.5) = 300. Both zero equals
@@ -229,17 +229,17 @@ namespace Bellarix.Imaging.Watermarker
                 {
                     resizedSize.Width = targetSize.Width;
                     resizedSize.Height = (int)Math.Floor(SourceSize.Height * ((double)targetSize.Width / (double)SourceSize.Width));
-                    resizedCanvasesize = resizedSize;
+                    resizedCanvasSize = resizedSize;
                 }
                 else if (targetSize.Width == 0)
                 {
                     resizedSize.Width = (int)Math.Floor(SourceSize.Width * ((double)targetSize.Height / (double)SourceSize.Height));
                     resizedSize.Height = targetSize.Height;
-                    resizedCanvasesize = resizedSize;
+                    resizedCanvasSize = resizedSize;
                 }
                 else
                 {
-                    resizedCanvasesize = targetSize;
+                    resizedCanvasSize = targetSize;
 
                     double sourceAspect = (double)SourceSize.Width / (double)SourceSize.Height;
                     double targetAspect = (double)targetSize.Width / (double)targetSize.Height;
@@ -260,14 +260,14 @@ namespace Bellarix.Imaging.Watermarker
                                 // The image is centred along the unused axis. For a 400x200 source
                                 // into 300x300: width 300, height floor(300 / 400 * 200) = 150,
                                 // and Y = (300 - 150) / 2 = 75.
-                                resizedCrop.X = (resizedCanvasesize.Width - resizedSize.Width) / 2;
+                                resizedCrop.X = (resizedCanvasSize.Width - resizedSize.Width) / 2;
                                 resizedCrop.Y = 0;
                             }
                             else
                             {
                                 resizedSize.Width = targetSize.Width;
                                 resizedSize.Height = (int)Math.Floor(((double)targetSize.Width / (double)SourceSize.Width) * SourceSize.Height);
-                                resizedCrop.Y = (resizedCanvasesize.Height - resizedSize.Height) / 2;
+                                resizedCrop.Y = (resizedCanvasSize.Height - resizedSize.Height) / 2;
                                 resizedCrop.X = 0;
                             }
                             break;
@@ -312,16 +312,16 @@ namespace Bellarix.Imaging.Watermarker
                 // where the image sits inside the full target canvas.
                 if (CroppedCanvas)
                 {
-                    resizedCanvasesize = resizedSize;
+                    resizedCanvasSize = resizedSize;
                     resizedCrop = new Point(0, 0);
-                    imageBound = new Rectangle(resizedCrop, resizedCanvasesize);
+                    imageBound = new Rectangle(resizedCrop, resizedCanvasSize);
                 }
                 else
                 {
                     imageBound = new Rectangle(resizedCrop, resizedSize);
                 }
 
-                tmpBitmap = new Bitmap(resizedCanvasesize.Width, resizedCanvasesize.Height);
+                tmpBitmap = new Bitmap(resizedCanvasSize.Width, resizedCanvasSize.Height);
                 tmpGraph = Graphics.FromImage(tmpBitmap);
                 // The clear fills the bands that Uniform leaves when the canvas is not cropped.
                 tmpGraph.Clear(BackgroundColor);
@@ -344,7 +344,7 @@ namespace Bellarix.Imaging.Watermarker
             {
                 // RotateTransform takes degrees, so each count is one quarter turn. For example, 1
                 // turns 90 degrees clockwise on screen.
-                double radian = (rotateCount * 90);
+                float degrees = rotateCount * 90;
                 int w = tmpBitmap.Width, h = tmpBitmap.Height;
                 // Odd quarter turns swap width and height. Negative counts are handled through
                 // Math.Abs: -1 and 3 both give a remainder of 1 or 3.
@@ -361,7 +361,7 @@ namespace Bellarix.Imaging.Watermarker
                 // once, the canvas is 300x400, the first shift is (150,200) and the second is
                 // (-200,-150).
                 tmpGraph.TranslateTransform(w / 2f, h / 2f);
-                tmpGraph.RotateTransform((float)radian);
+                tmpGraph.RotateTransform(degrees);
 
                 if (standing)
                 {

@@ -90,9 +90,7 @@ namespace Bellarix.Imaging.Watermarker
             }
             set
             {
-                // Compares through the getter, which returns the same field, so this behaves like
-                // the other setters.
-                if (this.WatermarkResizeMode != value)
+                if (watermarkResizeMode != value)
                 {
                     watermarkResizeMode = value;
                     RaisePropertyChanged("WatermarkResizeMode");
@@ -214,8 +212,7 @@ namespace Bellarix.Imaging.Watermarker
 
         public Bitmap GetResultedBitmap(Size targetSize, int rotateCount)
         {
-            Bitmap newBitmap = null;
-            newBitmap = this.ResizeTo(targetSize, rotateCount);
+            Bitmap newBitmap = this.ResizeTo(targetSize, rotateCount);
             var watermark = this.Watermark;
             if (watermark != null)
             {
@@ -231,19 +228,19 @@ namespace Bellarix.Imaging.Watermarker
                     // clips it to 0..255. For example, mask (255,200,10,40) with tolerance 20
                     // gives low (235,180,0,20) and high (255,220,30,60).
                     var lowColor = Color.FromArgb(
-                        Math.Max(0, ((Color)this.WatermarkMaskColor).A - this.WatermarkMaskTolerance),
-                        Math.Max(0, ((Color)this.WatermarkMaskColor).R - this.WatermarkMaskTolerance),
-                        Math.Max(0, ((Color)this.WatermarkMaskColor).G - this.WatermarkMaskTolerance),
-                        Math.Max(0, ((Color)this.WatermarkMaskColor).B - this.WatermarkMaskTolerance));
+                        Math.Max(0, this.WatermarkMaskColor.Value.A - this.WatermarkMaskTolerance),
+                        Math.Max(0, this.WatermarkMaskColor.Value.R - this.WatermarkMaskTolerance),
+                        Math.Max(0, this.WatermarkMaskColor.Value.G - this.WatermarkMaskTolerance),
+                        Math.Max(0, this.WatermarkMaskColor.Value.B - this.WatermarkMaskTolerance));
                     var highColor = Color.FromArgb(
-                        Math.Min(255, ((Color)this.WatermarkMaskColor).A + this.WatermarkMaskTolerance),
-                        Math.Min(255, ((Color)this.WatermarkMaskColor).R + this.WatermarkMaskTolerance),
-                        Math.Min(255, ((Color)this.WatermarkMaskColor).G + this.WatermarkMaskTolerance),
-                        Math.Min(255, ((Color)this.WatermarkMaskColor).B + this.WatermarkMaskTolerance));
-                    var ia = new System.Drawing.Imaging.ImageAttributes();
+                        Math.Min(255, this.WatermarkMaskColor.Value.A + this.WatermarkMaskTolerance),
+                        Math.Min(255, this.WatermarkMaskColor.Value.R + this.WatermarkMaskTolerance),
+                        Math.Min(255, this.WatermarkMaskColor.Value.G + this.WatermarkMaskTolerance),
+                        Math.Min(255, this.WatermarkMaskColor.Value.B + this.WatermarkMaskTolerance));
+                    var ia = new ImageAttributes();
                     // Pixels whose channels all fall inside the low to high range are drawn fully
                     // transparent into the blank ARGB canvas.
-                    ia.SetColorKey(lowColor, highColor, System.Drawing.Imaging.ColorAdjustType.Bitmap);
+                    ia.SetColorKey(lowColor, highColor, ColorAdjustType.Bitmap);
                     gr.DrawImage(resizedWatermark, new Rectangle(new Point(0, 0), new Size(resizedWatermark.Width, resizedWatermark.Height)), 0, 0, resizedWatermark.Width, resizedWatermark.Height, GraphicsUnit.Pixel, ia);
                     gr.Flush();
                     gr.Dispose();
@@ -255,16 +252,15 @@ namespace Bellarix.Imaging.Watermarker
                 // not the colours blended by interpolation.
                 if (this.WatermarkSize != null)
                 {
-                    ImageResizer resizer;
-                    resizer = new ImageResizer(resizedWatermark);
+                    ImageResizer resizer = new ImageResizer(resizedWatermark);
                     resizer.ResizeMode = WatermarkResizeMode;
                     resizer.BackgroundColor = WatermarkBackgroundColor;
                     // The resized logo is given the background colour and resize mode set on this
                     // creator, not those of the photo.
                     resizer.CroppedCanvas = true;
-                    var wasResized = resizer.ResizeTo((Size)this.WatermarkSize);
+                    var resizedBitmap = resizer.ResizeTo(this.WatermarkSize.Value);
                     resizedWatermark.Dispose();
-                    resizedWatermark = wasResized;
+                    resizedWatermark = resizedBitmap;
                 }
                 // Margins apply only to the left, right, top and bottom placements. Centred axes
                 // ignore them.
@@ -317,10 +313,10 @@ namespace Bellarix.Imaging.Watermarker
                 var wLocation = new Point(wX, wY);
                 // Opacity is rounded to two decimals. Anything that rounds to 1.00, for example
                 // 0.996, skips the extra draw entirely.
-                var round_opacity = (float)Math.Round(WatermarkOpacity, 2);
+                var roundedOpacity = (float)Math.Round(WatermarkOpacity, 2);
                 // The default field value is 0, which makes the logo fully invisible unless
                 // WatermarkOpacity is set.
-                if (round_opacity != 1.0f)
+                if (roundedOpacity != 1.0f)
                 {
                     float[][] array = new float[5][];
                     array[0] = new float[] { 
@@ -336,7 +332,7 @@ namespace Bellarix.Imaging.Watermarker
                     // Starting from an identity colour matrix, only the alpha-to-alpha factor is
                     // scaled. For example, 0.5 halves every pixel's existing alpha, including
                     // pixels already keyed out.
-                    array[3][3] = round_opacity;
+                    array[3][3] = roundedOpacity;
                     var cm = new ColorMatrix(array);
                     var imageAttributes = new ImageAttributes();
                     imageAttributes.SetColorMatrix(cm, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
