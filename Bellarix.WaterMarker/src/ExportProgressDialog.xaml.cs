@@ -27,7 +27,7 @@ namespace Bellarix.WaterMarker
         {
             // Opened read-only. The key is absent until the checkbox value has changed at least
             // once, so null is the normal first-run case.
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Bellarix\Watermarker", false);
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey, false);
             if (key != null)
             {
                 // The value is read only when it exists and is a DWORD, because the int cast below
@@ -158,7 +158,7 @@ namespace Bellarix.WaterMarker
             {
                 // Runs on every value change, including each checkbox toggle through the TwoWay
                 // binding. CreateSubKey creates the key when it does not exist.
-                RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Bellarix\Watermarker",
+                RegistryKey key = Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey,
                                                                     RegistryKeyPermissionCheck.ReadWriteSubTree);
                 if (key != null)
                 {

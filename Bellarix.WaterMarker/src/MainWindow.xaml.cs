@@ -52,7 +52,7 @@ namespace Bellarix.WaterMarker
 
 			// Shortcut for current data context
 			this.DataContextChanged += new DependencyPropertyChangedEventHandler(MainWindow_DataContextChanged);
-			this.Title = "Bellarix Watermarker";
+			this.Title = App.APPLICATIONNAME;
 
 			// Set up help provider
 			this.helpProvider = new HelpProvider();
@@ -60,7 +60,7 @@ namespace Bellarix.WaterMarker
 
 			// Find previously set window size
 			Microsoft.Win32.RegistryKey registry;
-			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Bellarix\Watermarker", false);
+			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey, false);
 			if (registry != null)
 			{
 				// Window dimensions
@@ -72,50 +72,48 @@ namespace Bellarix.WaterMarker
 					string[] parts = s.Split(new char[] { ',' });
 					if (parts.Length == 4)
 					{
-						int i1 = 0, i2 = 0, i3 = 0, i4 = 0;
-						if (!int.TryParse(parts[0], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out i1))
+						int left = 0, top = 0, width = 0, height = 0;
+						if (!int.TryParse(parts[0], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out left))
 						{
-							i1 = 0;
+							left = 0;
 						}
-						if (!int.TryParse(parts[1], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out i2))
+						if (!int.TryParse(parts[1], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out top))
 						{
-							i2 = 0;
+							top = 0;
 						}
-						if (!int.TryParse(parts[2], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out i3))
+						if (!int.TryParse(parts[2], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out width))
 						{
-							i3 = 0;
+							width = 0;
 						}
-						if (!int.TryParse(parts[3], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out i4))
+						if (!int.TryParse(parts[3], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out height))
 						{
-							i4 = 0;
+							height = 0;
 						}
 
 						// A stored size of zero or less is ignored and the window keeps its XAML
 						// size.
-						if (i3 > 0 && i4 > 0)
+						if (width > 0 && height > 0)
 						{
-							this.Left = i1;
-							this.Top = i2;
-							this.Width = i3;
-							this.Height = i4;
+							this.Left = left;
+							this.Top = top;
+							this.Width = width;
+							this.Height = height;
 						}
 					}
 				}
 
 				// Window state
-				int state = 0;
 				// The state is applied only when the value is a DWORD, so a value of another kind
 				// cannot break the cast.
 				if (registry.GetValue("MainWindowState", null) != null && registry.GetValueKind("MainWindowState") == RegistryValueKind.DWord)
 				{
-					state = (int)registry.GetValue("MainWindowState", (int)0);
-					this.WindowState = (WindowState)state;
+					this.WindowState = (WindowState)(int)registry.GetValue("MainWindowState", 0);
 				}
 
 				//Watermark expanded
 				if (registry.GetValue("Watermark expanded", null) != null && registry.GetValueKind("Watermark expanded") == RegistryValueKind.DWord)
 				{
-					this.expander.IsExpanded = (int)registry.GetValue("Watermark expanded", (int)0) == 0 ? false : true;
+					this.expander.IsExpanded = (int)registry.GetValue("Watermark expanded", 0) != 0;
 				}
 
 				registry.Close();
@@ -215,7 +213,7 @@ namespace Bellarix.WaterMarker
 		protected override void OnClosing(CancelEventArgs e)
 		{
 			// Save widow state
-			Microsoft.Win32.RegistryKey registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadWriteSubTree);
+			Microsoft.Win32.RegistryKey registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 			if (registry != null)
 			{
 				// A minimized state is never stored, so the next start does not open minimized.
@@ -858,9 +856,7 @@ namespace Bellarix.WaterMarker
 								//add rotation
 								if (Math.Abs(fileItem.RotateCount % 4) == 1 || Math.Abs(fileItem.RotateCount % 4) == 3)
 								{
-									int temp = renderedSize.Width;
-									int temp2 = renderedSize.Height;
-									renderedSize = new Size(temp2, temp);
+									renderedSize = new Size(renderedSize.Height, renderedSize.Width);
 								}
 
 								// Create file with or without watermark
@@ -1081,7 +1077,6 @@ namespace Bellarix.WaterMarker
 										worker.ReportProgress(progressStatus, data);
 
 										resetEvent.WaitOne(); // Waits for dialog to be completed
-										resetEvent = null;
 										overwriteResult = data.OverwriteDialogResult;
 
 										if (overwriteResult == OverwriteFileForm.OverwriteResult.Yes)
@@ -1136,7 +1131,7 @@ namespace Bellarix.WaterMarker
 							catch (Exception ex)
 							{
 								System.Threading.ManualResetEvent resetEvent = new System.Threading.ManualResetEvent(false);
-								string message = string.Format(ExceptionResources.ImageSaveException, (ex).GetType().Name);
+								string message = string.Format(ExceptionResources.ImageSaveException, ex.GetType().Name);
 								if (ex is UnauthorizedAccessException)
 								{
 									message = ExceptionResources.TargetFileReadOnlyException;
@@ -1231,7 +1226,7 @@ namespace Bellarix.WaterMarker
 			dialog.Multiselect = true;
 
 			// Read registry for save images dialog directory
-			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadSubTree);
+			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadSubTree);
 			if (registry != null)
 			{
 				string s = registry.GetValue("Import folder", string.Empty) as string;
@@ -1249,7 +1244,7 @@ namespace Bellarix.WaterMarker
 			if (result == true)
 			{
 				// Save import directory
-				registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadWriteSubTree);
+				registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 				if (registry != null)
 				{
 					registry.SetValue("Import folder", System.IO.Path.GetDirectoryName(dialog.FileName));
@@ -1427,7 +1422,7 @@ namespace Bellarix.WaterMarker
 
 			Microsoft.Win32.RegistryKey registry;
 			string initialDirectory = null;
-			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadSubTree);
+			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadSubTree);
 			if (registry != null)
 			{
 				initialDirectory = registry.GetValue("Projects folder", string.Empty) as string;
@@ -1449,7 +1444,7 @@ namespace Bellarix.WaterMarker
 				string fileName = dialog.FileName;
 				this.OpenProject(fileName);
 
-				registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadWriteSubTree);
+				registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 				if (registry != null)
 				{
 					registry.SetValue("Projects folder", Path.GetDirectoryName(dialog.FileName));
@@ -1553,7 +1548,7 @@ namespace Bellarix.WaterMarker
 
 			Microsoft.Win32.RegistryKey registry;
 			string initialDirectory = null;
-			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadSubTree);
+			registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadSubTree);
 			if (registry != null)
 			{
 				initialDirectory = registry.GetValue("Projects folder", string.Empty) as string;
@@ -1574,7 +1569,7 @@ namespace Bellarix.WaterMarker
 					App.DoEvents();
 					try
 					{
-						registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Bellarix\Watermarker", RegistryKeyPermissionCheck.ReadWriteSubTree);
+						registry = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
 						if (registry != null)
 						{
 							registry.SetValue("Projects folder", Path.GetDirectoryName(dialog.FileName));

@@ -257,7 +257,7 @@ namespace Bellarix.WaterMarker.Controls
 
 			// OpenSubKey returns null when the key does not exist yet, so the dialog then opens in
 			// its default folder.
-			regkey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Bellarix\\Watermarker",
+			regkey = Registry.CurrentUser.OpenSubKey(App.ApplicationRegistryKey,
 				Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
 
 			if(regkey != null)
@@ -276,7 +276,7 @@ namespace Bellarix.WaterMarker.Controls
 			{
 				// CreateSubKey opens the key or creates it, so the folder is remembered even on
 				// first use.
-				regkey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Bellarix\\Watermarker",
+				regkey = Registry.CurrentUser.CreateSubKey(App.ApplicationRegistryKey,
 					Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
 
 				if(regkey != null)
