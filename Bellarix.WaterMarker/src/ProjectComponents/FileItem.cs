@@ -66,27 +66,27 @@ namespace Bellarix.WaterMarker.ProjectComponents
                 }
             }
             // Guards the ratio divisions below against zero.
-            if (aimWidth == -0 || aimHeight == 0 || imageWidth == 0 || imageHeight == 0)
+            if (aimWidth == 0 || aimHeight == 0 || imageWidth == 0 || imageHeight == 0)
                 return new Size(0, 0);
             // Fits the image inside the target box. 4000x2000 into 800x600 gives 800x400, because
             // the image is wider (2.0 > 1.33).
             if (ParentProject.KeepAspectRatio)
             {
-                double imageProp = (double)imageWidth / (double)imageHeight;
-                double aimProp = (double)aimWidth / (double)aimHeight;
-                double koeff = 0;
+                double imageProp = (double)imageWidth / imageHeight;
+                double aimProp = (double)aimWidth / aimHeight;
+                double scale = 0;
 
                 if (imageProp > aimProp)
                 {
-                    koeff = (double)aimWidth / (double)imageWidth;
+                    scale = (double)aimWidth / imageWidth;
                     imageWidth = aimWidth;
-                    imageHeight = (int)Math.Round(imageHeight * koeff);
+                    imageHeight = (int)Math.Round(imageHeight * scale);
                 }
                 else
                 {
-                    koeff = (double)aimHeight / (double)imageHeight;
+                    scale = (double)aimHeight / imageHeight;
                     imageHeight = aimHeight;
-                    imageWidth = (int)Math.Round(imageWidth * koeff);
+                    imageWidth = (int)Math.Round(imageWidth * scale);
                 }
             }
             else

@@ -193,13 +193,13 @@ namespace Bellarix.WaterMarker.ProjectComponents
 					RaisePropertyChanged("ProjectName");
 					// Resolves an export directory that ReadXml left pending against the new
 					// project folder.
-					CreateExportDirectory();
+					ResolveExportDirectory();
 				}
 			}
 		}
 		private string relativeExportDirectory;
 
-		private void CreateExportDirectory()
+		private void ResolveExportDirectory()
 		{
 			if (ProjectFile != null && !String.IsNullOrEmpty(relativeExportDirectory))
 			{
@@ -276,8 +276,7 @@ namespace Bellarix.WaterMarker.ProjectComponents
 				int height = 0;
 				if (Int32.TryParse(values[0], out width) && Int32.TryParse(values[1], out height))
 				{
-					Size size = new Size(width, height);
-					resizeSize = size;
+					resizeSize = new Size(width, height);
 				}
 				else
 				{
@@ -352,7 +351,7 @@ namespace Bellarix.WaterMarker.ProjectComponents
 			}
 			// This does nothing while projectFile is null, so the path stays pending until
 			// ProjectFile is set.
-			CreateExportDirectory();
+			ResolveExportDirectory();
 		}
 		public string ProjectName
 		{

@@ -216,7 +216,7 @@ namespace Bellarix.WaterMarker.ProjectComponents
                         // Fits the thumbnail in a DefaultThumbnailSize square, keeping the aspect
                         // ratio. With 200: 4000×3000 gives 200×150, 3000×4000 gives 150×200, and a
                         // square image gives 200×200.
-                        double ratio = (double)imageSize.Width/(double)imageSize.Height;
+                        double ratio = (double)imageSize.Width / imageSize.Height;
                         Size newSize =  new Size(DefaultThumbnailSize, DefaultThumbnailSize);
                         if (ratio > 1)
                         {
@@ -239,18 +239,18 @@ namespace Bellarix.WaterMarker.ProjectComponents
                         // The array is sized to the PNG length, and the fixed-size stream over it
                         // is filled in 32 KB chunks, stopping early on cancellation.
                         Byte[] bytes = new Byte[thumbnailStream.Length];
-                        MemoryStream temp = new MemoryStream(bytes);
+                        MemoryStream bytesStream = new MemoryStream(bytes);
 
                         const int bytesCount = 32768;
                         byte[] buffer = new byte[bytesCount];
-                        int c = 0;
-                        while ((c = thumbnailStream.Read(buffer, 0, bytesCount)) > 0 && !worker.CancellationPending)
+                        int count = 0;
+                        while ((count = thumbnailStream.Read(buffer, 0, bytesCount)) > 0 && !worker.CancellationPending)
                         {
-                            temp.Write(buffer, 0, c);
+                            bytesStream.Write(buffer, 0, count);
                         }
-                        temp.Flush();
+                        bytesStream.Flush();
                         thumbnailStream.Dispose();
-                        temp.Dispose();
+                        bytesStream.Dispose();
                         if (!worker.CancellationPending)
                         {
                             result = new ImageLoadingCompletedEventArgs(bytes, new Size(bitmap.Width, bitmap.Height), bitmap.RawFormat);

@@ -139,15 +139,15 @@ namespace Bellarix.WaterMarker.ProjectComponents {
             if(this.watermarkBytes == null && this.FileInfo != null && this.FileInfo.Exists) {
                 // Read into memory at once, so a file that fails below is not left open.
                 Stream fileStream = new MemoryStream(File.ReadAllBytes(FileInfo.FullName));
-                Stream image = fileStream;
+                Stream imageStream = fileStream;
                 // Without a mask colour, the file bytes are copied unchanged and keep their
                 // original format.
                 if(MaskColor != null) {
-                    Image temp = Image.FromStream(fileStream);
+                    Image source = Image.FromStream(fileStream);
                     // A new Bitmap of this size is 32bpp ARGB, so the pixels made transparent by
                     // the colour key keep their alpha.
-                    Bitmap temp2 = new Bitmap(temp.Width, temp.Height);
-                    Graphics g = Graphics.FromImage(temp2);
+                    Bitmap masked = new Bitmap(source.Width, source.Height);
+                    Graphics g = Graphics.FromImage(masked);
                     // The key range is the mask colour plus or minus Tolerance on each channel,
                     // alpha included, clamped to 0..255. Example: mask (255, 250, 250, 250) with
                     // tolerance 10 gives low (245, 240, 240, 240) and high (255, 255, 255, 255).
@@ -165,35 +165,35 @@ namespace Bellarix.WaterMarker.ProjectComponents {
                     // Every pixel whose channels all fall inside the range is drawn fully
                     // transparent.
                     attrs.SetColorKey(colorLow, colorHigh);
-                    g.DrawImage(temp, new Rectangle(default(Point), new Size(temp.Width, temp.Height)), 0, 0, temp.Width, temp.Height, GraphicsUnit.Pixel, attrs);
+                    g.DrawImage(source, new Rectangle(default(Point), new Size(source.Width, source.Height)), 0, 0, source.Width, source.Height, GraphicsUnit.Pixel, attrs);
                     g.Flush();
                     MemoryStream ms = new MemoryStream();
                     // PNG keeps the alpha channel produced by the colour key.
-                    temp2.Save(ms, ImageFormat.Png);
+                    masked.Save(ms, ImageFormat.Png);
                     ms.Flush();
                     // Rewind so the copy loop below reads from the start.
                     ms.Position = 0;
-                    image = ms;
-                    temp.Dispose();
+                    imageStream = ms;
+                    source.Dispose();
                     g.Dispose();
                     attrs.Dispose();
-                    temp2.Dispose();
+                    masked.Dispose();
                 }
                 // The array is sized to the whole stream and wrapped by a fixed-size MemoryStream,
                 // so the copy fills it exactly.
-                byte[] bytes = new byte[image.Length];
+                byte[] bytes = new byte[imageStream.Length];
                 byte[] buffer = new byte[32768];
-                int readed = 0;
-                MemoryStream ms2 = new MemoryStream(bytes);
-                while((readed = image.Read(buffer, 0, buffer.Length)) > 0) {
-                    ms2.Write(buffer, 0, readed);
+                int count = 0;
+                MemoryStream bytesStream = new MemoryStream(bytes);
+                while((count = imageStream.Read(buffer, 0, buffer.Length)) > 0) {
+                    bytesStream.Write(buffer, 0, count);
                 }
-                ms2.Flush();
+                bytesStream.Flush();
                 // fileStream is disposed only after the copy, because without a mask colour it is
-                // the same stream as image.
+                // the same stream as imageStream.
                 fileStream.Dispose();
                 watermarkBytes = bytes;
-                ms2.Dispose();
+                bytesStream.Dispose();
             }
             if (this.watermarkBytes != null) {
                 // Each call gets its own stream over the shared cached array, so readers keep
@@ -231,19 +231,19 @@ namespace Bellarix.WaterMarker.ProjectComponents {
             if(w == 0 || h == 0 || width == 0 || height == 0) {
                 return new Size(0, 0);
             }
-            double aspectRatio1 = ((double) width)/((double) height), aspectRatio2 = ((double) w)/((double) h);
+            double imageAspectRatio = (double) width / height, boxAspectRatio = (double) w / h;
             // The image is fitted inside the w by h box, with the relatively wider side pinned to
             // the box. Example: 400x200 in 100x100 has ratio 2 > 1, so the scale is 0.25 and the
             // result is 100x50. A 200x400 image gives 50x100.
             if(this.KeepAspectRatio) {
                 double displayScale = 0.0;
-                if(aspectRatio1 > aspectRatio2) {
-                    displayScale = ((double) w)/((double) width);
+                if(imageAspectRatio > boxAspectRatio) {
+                    displayScale = (double) w / width;
                     width = w;
                     height = (int) Math.Round(height * displayScale);
                 }
                 else {
-                    displayScale = ((double) h)/((double) height);
+                    displayScale = (double) h / height;
                     height = h;
                     width = (int) Math.Round(width * displayScale);
                 }
@@ -310,8 +310,7 @@ namespace Bellarix.WaterMarker.ProjectComponents {
                 // Int32.TryParse allows surrounding whitespace, so "100, 50" parses to 100 and 50.
                 // If either part fails, the explicit size is cleared.
                 if(Int32.TryParse(parts[0], out x) && Int32.TryParse(parts[1], out y)) {
-                    Size size = new Size(x, y);
-                    this.size = size;
+                    this.size = new Size(x, y);
                 }
                 else {
                     this.size = null;   
@@ -321,8 +320,7 @@ namespace Bellarix.WaterMarker.ProjectComponents {
                 string[] parts = reader.Value.Split(',');
                 int x = 0, y = 0;
                 if(Int32.TryParse(parts[0], out x) && Int32.TryParse(parts[1], out y)) {
-                    Size size = new Size(x, y);
-                    this.distance = size;
+                    this.distance = new Size(x, y);
                 }
                 else {
                     // An unparsable distance resets to a zero offset.
