@@ -152,7 +152,7 @@ namespace Bellarix.WaterMarker
 
         public object ExportImageFormat
         {
-            get { return (object)this.GetValue(ExportImageFormatProperty); }
+            get { return this.GetValue(ExportImageFormatProperty); }
             set { this.SetValue(ExportImageFormatProperty, value); }
         }
 

@@ -153,8 +153,8 @@ namespace Bellarix.WaterMarker
 
         private static void OnOpenExportFolderChanged(DependencyObject target, DependencyPropertyChangedEventArgs e)
         {
-            ExportProgressDialog dd = target as ExportProgressDialog;
-            if (dd != null)
+            ExportProgressDialog dialog = target as ExportProgressDialog;
+            if (dialog != null)
             {
                 // Runs on every value change, including each checkbox toggle through the TwoWay
                 // binding. CreateSubKey creates the key when it does not exist.

@@ -28,23 +28,23 @@ namespace Bellarix.WaterMarker
                 Stream fileStream = openFileDialog.OpenFile();
                 var bytes = new byte[fileStream.Length];
                 var buffer = new byte[32768];
-                int readed = 0;
+                int count = 0;
                 // Writes fill the bytes array in place; this stream cannot grow, so it throws if
                 // the file yields more bytes than its length reported.
                 var bytesStream = new MemoryStream(bytes);
-                while ((readed = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                while ((count = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    bytesStream.Write(buffer, 0, readed);
+                    bytesStream.Write(buffer, 0, count);
                 }
                 bytesStream.Flush();
                 bytesStream.Dispose();
                 fileStream.Dispose();
                 // GDI+ keeps reading from this stream for as long as the bitmap lives, so it is
                 // left open rather than disposed.
-                var distantFileStream = new MemoryStream(bytes);
+                var imageStream = new MemoryStream(bytes);
                 try
                 {
-                    imageBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                    imageBitmap = System.Drawing.Image.FromStream(imageStream) as Bitmap;
                 }
                 catch (System.ArgumentException ex)
                 {
@@ -68,19 +68,19 @@ namespace Bellarix.WaterMarker
                 Stream fileStream = openFileDialog.OpenFile();
                 var bytes = new byte[fileStream.Length];
                 var buffer = new byte[32768];
-                int readed = 0;
+                int count = 0;
                 var bytesStream = new MemoryStream(bytes);
-                while ((readed = fileStream.Read(buffer, 0, buffer.Length)) > 0)
+                while ((count = fileStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    bytesStream.Write(buffer, 0, readed);
+                    bytesStream.Write(buffer, 0, count);
                 }
                 bytesStream.Flush();
                 bytesStream.Dispose();
                 fileStream.Dispose();
-                var distantFileStream = new MemoryStream(bytes);
+                var imageStream = new MemoryStream(bytes);
                 try
                 {
-                    wmBitmap = System.Drawing.Image.FromStream(distantFileStream) as Bitmap;
+                    wmBitmap = System.Drawing.Image.FromStream(imageStream) as Bitmap;
                 }
                 catch (System.ArgumentException ex)
                 {
@@ -109,10 +109,10 @@ namespace Bellarix.WaterMarker
             // Watermark pixels of exactly this colour are treated as transparent.
             wmCreator.WatermarkMaskColor = System.Drawing.Color.FromArgb(255, 253, 0, 253);
 
-            var resulted = wmCreator.GetResultedBitmap(System.Drawing.Size.Empty, 0);
+            var result = wmCreator.GetResultedBitmap(System.Drawing.Size.Empty, 0);
             MemoryStream ms = new MemoryStream();
-            resulted.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-            resulted.Dispose();
+            result.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            result.Dispose();
             ms.Flush();
             // Rewinds the stream after Save, which leaves it at the end.
             ms.Position = 0;

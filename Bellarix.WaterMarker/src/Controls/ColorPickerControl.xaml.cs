@@ -712,17 +712,17 @@ namespace Bellarix.WaterMarker.Controls
 
                 // The left stop is the hue at saturation 0 and full brightness, which is white.
                 // The right stop is the fully saturated hue.
-                LinearGradientBrush g = new LinearGradientBrush();
-                g.StartPoint = new Point(0.0, 0.5);
-                g.EndPoint = new Point(1.0, 0.5);
-                g.GradientStops.Add(new GradientStop(ColorConverter.FromHSB(new HSBA()
+                LinearGradientBrush saturationGradient = new LinearGradientBrush();
+                saturationGradient.StartPoint = new Point(0.0, 0.5);
+                saturationGradient.EndPoint = new Point(1.0, 0.5);
+                saturationGradient.GradientStops.Add(new GradientStop(ColorConverter.FromHSB(new HSBA()
                 {
                     Alpha = 255d,
                     Brightness = 255d,
                     Saturation = 0,
                     Hue = Hue
                 }), 0.0));
-                g.GradientStops.Add(new GradientStop(ColorConverter.FromHSB(new HSBA()
+                saturationGradient.GradientStops.Add(new GradientStop(ColorConverter.FromHSB(new HSBA()
                 {
                     Alpha = 255d,
                     Brightness = 255d,
@@ -730,22 +730,22 @@ namespace Bellarix.WaterMarker.Controls
                     Hue = Hue
                 }), 1.0));
 
-                GeometryDrawing drawingBrush = new GeometryDrawing(g, null, saturationRectangleGeometry);
+                GeometryDrawing saturationGeometryDrawing = new GeometryDrawing(saturationGradient, null, saturationRectangleGeometry);
                 LinearGradientBrush verticalGradient = new LinearGradientBrush();
                 verticalGradient.StartPoint = new Point(0.5f, 0.0f);
                 verticalGradient.EndPoint = new Point(0.5f, 1.0f);
                 verticalGradient.GradientStops.Add(new GradientStop(Colors.White, 0.0));
                 verticalGradient.GradientStops.Add(new GradientStop(Colors.Transparent, 1.0));
-                DrawingGroup drawingGroup2 = new DrawingGroup();
-                drawingGroup2.Children.Add(drawingBrush);
+                DrawingGroup saturationDrawingGroup = new DrawingGroup();
+                saturationDrawingGroup.Children.Add(saturationGeometryDrawing);
                 // The mask makes the saturation gradient opaque at the top and transparent at the
                 // bottom, so brightness falls from 255 at the top to 0 at the bottom.
-                drawingGroup2.OpacityMask = verticalGradient;
-                drawingGroup.Children.Add(drawingGroup2);
-                DrawingBrush drawingBrushh = new DrawingBrush(drawingGroup);
+                saturationDrawingGroup.OpacityMask = verticalGradient;
+                drawingGroup.Children.Add(saturationDrawingGroup);
+                DrawingBrush drawingBrush = new DrawingBrush(drawingGroup);
                 // The 255 x 255 drawing is stretched to whatever size the panel has.
-                drawingBrushh.Stretch = Stretch.Fill;
-                ColorTablePanel.Background = drawingBrushh;
+                drawingBrush.Stretch = Stretch.Fill;
+                ColorTablePanel.Background = drawingBrush;
             }
 
             if (ColorTablePanel != null && ColorIndicatorTranslateTransform != null)

@@ -505,18 +505,9 @@ namespace Bellarix.WaterMarker.Controls
 				{
 					// The picker's byte channels are converted to a System.Drawing.Color for
 					// storage.
-					var previewColor = new
-					{
-						A = (int)ColorPickerDropDown.SelectedColor.A,
-						R = (int)ColorPickerDropDown.SelectedColor.R,
-						G = (int)ColorPickerDropDown.SelectedColor.G,
-						B = (int)ColorPickerDropDown.SelectedColor.B,
-					};
-
-					System.Drawing.Color colorToSave =
-						System.Drawing.Color.FromArgb(previewColor.A, previewColor.R, previewColor.G, previewColor.B);
-
-					CurrentProject.Watermark.MaskColor = colorToSave;
+					System.Windows.Media.Color selectedColor = ColorPickerDropDown.SelectedColor;
+					CurrentProject.Watermark.MaskColor =
+						System.Drawing.Color.FromArgb(selectedColor.A, selectedColor.R, selectedColor.G, selectedColor.B);
 				}
 			}
 		}

@@ -111,7 +111,8 @@ namespace Bellarix.WaterMarker.Controls
                         {
                             shownItem.BeginLoad();
                         }));
-                } if (DisplayedFileItem.ParentProject != null)
+                }
+                if (DisplayedFileItem.ParentProject != null)
                 {
                     this.Watermark = DisplayedFileItem.ParentProject.Watermark;
                 }
@@ -255,8 +256,7 @@ namespace Bellarix.WaterMarker.Controls
                                                         Watermark.Distance.Height,
                                                         Watermark.Distance.Width,
                                                         Watermark.Distance.Height);
-                var opacity = DisplayedFileItem.GetOpacity();
-                this.WatermarkImage.Opacity = opacity;
+                this.WatermarkImage.Opacity = DisplayedFileItem.GetOpacity();
                 // The sides facing away from the aligned edge get min(0, −Distance), which cancels
                 // the overlay's inset there. With Distance.Width = 20 and TopLeft, the right
                 // margin is −20, giving the image back the full width up to the photo's right

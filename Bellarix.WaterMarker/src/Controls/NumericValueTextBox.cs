@@ -61,8 +61,7 @@ namespace Bellarix.WaterMarker.Controls
                 var parent = System.Windows.Media.VisualTreeHelper.GetParent(percentIndicator) as FrameworkElement;
                 if (parent != null)
                 {
-                    var width = parent.ActualWidth * PercentValue;
-                    percentIndicator.Width = width;
+                    percentIndicator.Width = parent.ActualWidth * PercentValue;
                 }
 
                 PercentControlVisibility = MinValue.HasValue && MaxValue.HasValue && Value.HasValue ? Visibility.Visible : Visibility.Collapsed;
@@ -205,9 +204,7 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     // With bounds 0..200 and value 50 this gives 0.25. Equal bounds make the range
                     // zero and the result NaN.
-                    var range = ctrl.MaxValue.Value - ctrl.MinValue.Value;
-                    var percent = (ctrl.Value.Value - ctrl.MinValue.Value) / range;
-                    ctrl.PercentValue = percent;
+                    ctrl.PercentValue = (ctrl.Value.Value - ctrl.MinValue.Value) / (ctrl.MaxValue.Value - ctrl.MinValue.Value);
                 }
                 else
                 {
