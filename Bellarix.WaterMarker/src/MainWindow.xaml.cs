@@ -1418,7 +1418,7 @@ namespace Bellarix.WaterMarker
 		{
 			Microsoft.Win32.OpenFileDialog dialog = new Microsoft.Win32.OpenFileDialog();
 			dialog.Title = MainWindowResources.OpenProjectDialogTitle;
-			dialog.Filter = string.Format(MainWindowResources.OpenProjectFilter, "*.pwproj");
+			dialog.Filter = string.Format(MainWindowResources.OpenProjectFilter, "*" + Project.DEFAULTEXTENSION);
 
 			Microsoft.Win32.RegistryKey registry;
 			string initialDirectory = null;
@@ -1543,7 +1543,7 @@ namespace Bellarix.WaterMarker
 			{
 				dialog.Title = MainWindowResources.SaveProjectAsTemplateDialogTitle;
 			}
-			dialog.Filter = string.Format(MainWindowResources.SaveProjectFilter, "*.pwproj");
+			dialog.Filter = string.Format(MainWindowResources.SaveProjectFilter, "*" + Project.DEFAULTEXTENSION);
 			dialog.FileName = this.CurrentProject.ProjectFile.FullName;
 
 			Microsoft.Win32.RegistryKey registry;
@@ -1708,7 +1708,7 @@ namespace Bellarix.WaterMarker
 							if (fi.Exists)
 							{
 								// Project
-								if (".pwproj".Equals(fi.Extension, StringComparison.OrdinalIgnoreCase) && items.Length == 1)
+								if (Project.DEFAULTEXTENSION.Equals(fi.Extension, StringComparison.OrdinalIgnoreCase) && items.Length == 1)
 								{
 									this.OpenProject(fi.FullName);
 								}
