@@ -1107,7 +1107,7 @@ namespace Bellarix.WaterMarker
 									// since the exists check, instead of silently replacing it.
 									// Create truncates an existing file and is used only once
 									// overwriting is agreed.
-									// The using also closes the file when a write throws, so a
+									// The using closes the file, also when a write throws, so a
 									// retry can create it again.
 									using (FileStream tempStream = new FileStream(targetFileName, localOverwriteYesToAll ? FileMode.Create : FileMode.CreateNew))
 									{
@@ -1117,10 +1117,7 @@ namespace Bellarix.WaterMarker
 										{
 											tempStream.Write(data, 0, count);
 										}
-										// Close stream
 										tempStream.Flush();
-										tempStream.Close();
-										tempStream.Dispose();
 									}
 
 									result.Dispose();

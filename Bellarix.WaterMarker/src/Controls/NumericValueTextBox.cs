@@ -97,12 +97,7 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     ctrl.Value = Math.Min(ctrl.GetMaxValue(), Math.Max(ctrl.GetMinValue(), ctrl.Value.Value));
                 }
-                // A value that stays inside the new bounds raises no change, so the bar's
-                // proportion is worked out again here.
-                if (ctrl.MinValue != null && ctrl.MaxValue != null && ctrl.Value != null)
-                {
-                    ctrl.PercentValue = (ctrl.Value.Value - ctrl.MinValue.Value) / (ctrl.MaxValue.Value - ctrl.MinValue.Value);
-                }
+                ctrl.UpdatePercentForBounds();
             }
         }
 
@@ -129,12 +124,7 @@ namespace Bellarix.WaterMarker.Controls
                 {
                     ctrl.Value = Math.Min(ctrl.GetMaxValue(), Math.Max(ctrl.GetMinValue(), ctrl.Value.Value));
                 }
-                // A value that stays inside the new bounds raises no change, so the bar's
-                // proportion is worked out again here.
-                if (ctrl.MinValue != null && ctrl.MaxValue != null && ctrl.Value != null)
-                {
-                    ctrl.PercentValue = (ctrl.Value.Value - ctrl.MinValue.Value) / (ctrl.MaxValue.Value - ctrl.MinValue.Value);
-                }
+                ctrl.UpdatePercentForBounds();
             }
         }
 
@@ -152,6 +142,18 @@ namespace Bellarix.WaterMarker.Controls
         private double GetMaxValue()
         {
             return this.MaxValue.HasValue && !double.IsNaN(this.MaxValue.Value) ? this.MaxValue.Value : double.MaxValue;
+        }
+
+        /// <summary>
+        /// A value that stays inside new bounds raises no change, so after a bound changes the
+        /// bar's proportion is worked out again here.
+        /// </summary>
+        private void UpdatePercentForBounds()
+        {
+            if (this.MinValue != null && this.MaxValue != null && this.Value != null)
+            {
+                this.PercentValue = (this.Value.Value - this.MinValue.Value) / (this.MaxValue.Value - this.MinValue.Value);
+            }
         }
 
         #region Value dependency property

@@ -20,18 +20,18 @@ namespace Bellarix.WaterMarker.Converters {
             if(targetType != typeof(Visibility) && targetType != typeof(Nullable<Visibility>)) {
                 throw new NotSupportedException();
             }
-            bool hasItems = false;
+            bool isVisible = false;
             // A null value, or one that is not an ICollection, counts as empty and gives Collapsed
             // unless inverted.
             if(value is ICollection) {
-                hasItems = ((ICollection) value).Count > 0;
+                isVisible = ((ICollection) value).Count > 0;
             }
             // The parameter "inverted", compared ignoring case, flips the result so the element
             // shows only when the collection is empty.
             if(!String.IsNullOrEmpty(parameter as String) && String.Equals("inverted", parameter as String, StringComparison.OrdinalIgnoreCase)) {
-                hasItems = !hasItems;
+                isVisible = !isVisible;
             }
-            return (hasItems ? Visibility.Visible : Visibility.Collapsed);
+            return (isVisible ? Visibility.Visible : Visibility.Collapsed);
         }
 
         /// <summary>Конвертирует значение, которое направляется в привязывающейся объект.</summary>
