@@ -18,6 +18,16 @@ namespace Bellarix.Tests
             return bitmap;
         }
 
+        internal static Bitmap Filled(int width, int height, Color colour)
+        {
+            var bitmap = new Bitmap(width, height);
+            using (var g = Graphics.FromImage(bitmap))
+            {
+                g.Clear(colour);
+            }
+            return bitmap;
+        }
+
         internal static void AssertColour(Color expected, Color actual)
         {
             Assert.True(System.Math.Abs(expected.R - actual.R) < 16 && System.Math.Abs(expected.G - actual.G) < 16
@@ -135,12 +145,7 @@ namespace Bellarix.Tests
             Bitmap result = null;
             for (int i = 0; i < 6; i++)
             {
-                var black = new Bitmap(1024, 256);
-                using (var g = Graphics.FromImage(black))
-                {
-                    g.Clear(Color.Black);
-                }
-                result = new ImageResizer(black).ResizeTo(new Size(1024, 256));
+                result = new ImageResizer(Filled(1024, 256, Color.Black)).ResizeTo(new Size(1024, 256));
             }
             bool textDrawn = false;
             for (int x = 0; x < result.Width && !textDrawn; x++)

@@ -7,16 +7,6 @@ namespace Bellarix.Tests
 {
     public class WatermarkCreatorTests
     {
-        private static Bitmap Filled(int width, int height, Color colour)
-        {
-            var bitmap = new Bitmap(width, height);
-            using (var g = Graphics.FromImage(bitmap))
-            {
-                g.Clear(colour);
-            }
-            return bitmap;
-        }
-
         private static WatermarkCreator Creator(Bitmap logo)
         {
             return new WatermarkCreator(Filled(200, 100, Color.White)) { Watermark = logo, WatermarkOpacity = 1 };
